@@ -6,63 +6,63 @@ using System.Security;
 // Entry points of the native encoder compiled into this assembly.
 static internal class NativeMethods
 {
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("AACEncoder", CallingConvention = CallingConvention.Cdecl, EntryPoint = "New", SetLastError = true), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void* @new(System.UInt32 size);
 
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true), SuppressUnmanagedCodeSecurity, MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("AACEncoder", CallingConvention = CallingConvention.Cdecl, EntryPoint = "Delete", SetLastError = true), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void delete(void* memory);
 
   /// <summary>
   /// Implemented inside this mixed-mode assembly; the returned packet is released with
   /// DestroyPacket.
   /// </summary>
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe global::Network.RawPacket* EncodeFrame(global::Encoder.AACEncoder* encoder, System.Byte* data, System.UInt32 length);
 
   [return: MarshalAs(UnmanagedType.U1)]
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe System.Boolean Init(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void Destroy(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe global::Encoder.AACEncoder* Construct(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe std.h* GetString(global::Encoder.AACEncoder* encoder, std.h* result);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe global::Encoder.AACEncoder.OutputFormats GetOutputFormat(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void SetOutputFormat(global::Encoder.AACEncoder* encoder, global::Encoder.AACEncoder.OutputFormats format);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe System.Int32 GetOutputBitrate(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void SetOutputBitrate(global::Encoder.AACEncoder* encoder, System.Int32 value);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe System.Int32 GetInputBitsPerSample(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void SetInputBitsPerSample(global::Encoder.AACEncoder* encoder, System.Int32 value);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe System.Int32 GetInputChannels(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void SetInputChannels(global::Encoder.AACEncoder* encoder, System.Int32 value);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe System.Int32 GetInputSampleFrequency(global::Encoder.AACEncoder* encoder);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void SetInputSampleFrequency(global::Encoder.AACEncoder* encoder, System.Int32 value);
 
-  [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
+  [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe void DestroyPacket(global::Network.RawPacket* packet);
 }
 
@@ -109,6 +109,17 @@ namespace GarriTor.Encoder
     private unsafe global::Encoder.AACEncoder* encoder;
     
     private readonly DelegateManager delManager;
+    
+    public unsafe AACEncoder()
+    {
+      encoder = NativeMethods.Construct((global::Encoder.AACEncoder*)NativeMethods.@new((uint)sizeof(global::Encoder.AACEncoder)));
+      delManager = new DelegateManager();
+    }
+    
+    ~AACEncoder()
+    {
+      Dispose(false);
+    }
     
     /// <summary>
     /// Destroy runs the native teardown before delete frees the memory; the pointer is then cleared
