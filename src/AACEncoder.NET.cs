@@ -157,6 +157,27 @@ namespace GarriTor.Encoder
     }
     
     /// <summary>
+    /// Encodes one frame of interleaved signed little-endian PCM, 1024 samples a channel at
+    /// InputBitsPerSample; a shorter frame is the last one. Returns an empty array while the encoder
+    /// holds its output back, and null when encoding fails or Init has not succeeded.
+    /// </summary>
+    public virtual unsafe byte[] EncodeFrame(byte[] data)
+    {
+      global::Network.RawPacket* packet;
+      fixed (byte* bytes = data) {
+        packet = NativeMethods.EncodeFrame(encoder, bytes, (uint)data.Length);
+      }
+      if (packet == null) {
+        return null;
+      }
+      try {
+        return new ReadOnlySpan<byte>(packet->Data, (int)packet->Size).ToArray();
+      } finally {
+        NativeMethods.DestroyPacket(packet);
+      }
+    }
+    
+    /// <summary>
     /// Each accessor forwards to the native encoder and needs a live instance, so none may be used
     /// after Dispose.
     /// </summary>

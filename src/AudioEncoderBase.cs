@@ -18,6 +18,8 @@ namespace GarriTor.Encoder
     int OutputBitrate { get; set; }
 
     uint MaxPacketSize { get; set; }
+
+    byte[] EncodeFrame(byte[] data);
   }
 
   /// <summary>
