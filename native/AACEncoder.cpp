@@ -3,6 +3,7 @@
 #include <cstddef>
 #include <cstdint>
 #include <new>
+#include <string>
 #include <vector>
 extern "C" {
 #include <libavcodec/avcodec.h>
@@ -127,6 +128,16 @@ public:
     return new Network::RawPacket{ bytesOut, uint32_t(out.size()) };
   }
 
+  // For example "AAC LC ADTS, 44100 Hz, 2 channels, 16 bits, 128000 bit/s".
+  std::string GetString() const
+  {
+    const char* profiles[] = { "MAIN", "LC", "SSR", "LTP" };
+    std::string name = profile >= 1 && profile <= 4 ? profiles[profile - 1] : std::to_string(profile);
+    return "AAC " + name + (objectType == UMC::AOT_SBR ? " SBR " : " ") + (format == ADIF ? "ADIF, " : "ADTS, ")
+      + std::to_string(sampleFrequency) + " Hz, " + std::to_string(channels) + " channels, "
+      + std::to_string(bitsPerSample) + " bits, " + std::to_string(bitrate) + " bit/s";
+  }
+
   static constexpr int SampleRates[] = { 96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350 };
 
   OutputFormats format = ADTS;
@@ -142,6 +153,7 @@ public:
 };
 static_assert(offsetof(AACEncoder, profile) == 136 && offsetof(AACEncoder, objectType) == 140, "offsets the wrapper writes");
 static_assert(sizeof(AACEncoder) == 144, "size of the C# struct Encoder.AACEncoder");
+static_assert(sizeof(std::string) == 32, "size of the C# struct std.h");
 }
 
 using Encoder::AACEncoder;
@@ -157,6 +169,9 @@ AACEncoder* Construct(AACEncoder* encoder) { return new (encoder) AACEncoder(); 
 void Destroy(AACEncoder* encoder) { encoder->~AACEncoder(); }
 bool Init(AACEncoder* encoder) { return encoder->Init(); }
 Network::RawPacket* EncodeFrame(AACEncoder* encoder, const uint8_t* data, uint32_t length) { return encoder->EncodeFrame(data, length); }
+std::string* GetString(AACEncoder* encoder, std::string* result) { return new (result) std::string(encoder->GetString()); }
+const char* StringText(std::string* text) { return text->c_str(); }
+void StringDestroy(std::string* text) { text->~basic_string(); }
 void DestroyPacket(Network::RawPacket* packet)
 {
   delete[] packet->data;

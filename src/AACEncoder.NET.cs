@@ -261,6 +261,17 @@ namespace GarriTor.Encoder
       set { maxPacketSize = value; }
     }
     
+    public override unsafe string ToString()
+    {
+      std.h text;
+      NativeMethods.GetString(encoder, &text);
+      try {
+        return new string(std.h.StringText(&text));
+      } finally {
+        std.h.StringDestroy(&text);
+      }
+    }
+    
     public void Dispose()
     {
       Dispose(true);

@@ -29,7 +29,12 @@ namespace Network
 namespace std
 {
   [StructLayout(LayoutKind.Sequential, Size = 32)]
-  internal struct h
+  internal unsafe struct h
   {
+    [DllImport("AACEncoder")]
+    internal static extern sbyte* StringText(h* text);
+
+    [DllImport("AACEncoder")]
+    internal static extern void StringDestroy(h* text);
   }
 }

@@ -51,6 +51,13 @@ public class EncoderTests
   }
 
   [Fact]
+  public void ToStringNamesTheSettings()
+  {
+    using var encoder = new AACEncoder { OutputFormat = AACFormats.ADIF, Profile = AACProfiles.MAIN, InputSampleFrequency = 48000 };
+    Assert.Equal("AAC MAIN ADIF, 48000 Hz, 2 channels, 16 bits, 128000 bit/s", encoder.ToString());
+  }
+
+  [Fact]
   public void SecondDisposeDoesNothing()
   {
     var encoder = new AACEncoder();
