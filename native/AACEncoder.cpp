@@ -153,7 +153,7 @@ public:
 };
 static_assert(offsetof(AACEncoder, profile) == 136 && offsetof(AACEncoder, objectType) == 140, "offsets the wrapper writes");
 static_assert(sizeof(AACEncoder) == 144, "size of the C# struct Encoder.AACEncoder");
-static_assert(sizeof(std::string) == 32, "size of the C# struct std.h");
+static_assert(sizeof(std::string) == 32, "size of the C# struct std.basic_string");
 }
 
 using Encoder::AACEncoder;

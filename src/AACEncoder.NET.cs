@@ -30,7 +30,7 @@ static internal class NativeMethods
   extern public static unsafe global::Encoder.AACEncoder* Construct(global::Encoder.AACEncoder* encoder);
 
   [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
-  extern public static unsafe std.h* GetString(global::Encoder.AACEncoder* encoder, std.h* result);
+  extern public static unsafe std.basic_string* GetString(global::Encoder.AACEncoder* encoder, std.basic_string* result);
 
   [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
   extern public static unsafe global::Encoder.AACEncoder.OutputFormats GetOutputFormat(global::Encoder.AACEncoder* encoder);
@@ -263,12 +263,12 @@ namespace GarriTor.Encoder
     
     public override unsafe string ToString()
     {
-      std.h text;
+      std.basic_string text;
       NativeMethods.GetString(encoder, &text);
       try {
-        return new string(std.h.StringText(&text));
+        return new string(std.basic_string.StringText(&text));
       } finally {
-        std.h.StringDestroy(&text);
+        std.basic_string.StringDestroy(&text);
       }
     }
     

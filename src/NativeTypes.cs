@@ -29,12 +29,12 @@ namespace Network
 namespace std
 {
   [StructLayout(LayoutKind.Sequential, Size = 32)]
-  internal unsafe struct h
+  internal unsafe struct basic_string
   {
     [DllImport("AACEncoder")]
-    internal static extern sbyte* StringText(h* text);
+    internal static extern sbyte* StringText(basic_string* text);
 
     [DllImport("AACEncoder")]
-    internal static extern void StringDestroy(h* text);
+    internal static extern void StringDestroy(basic_string* text);
   }
 }
