@@ -130,7 +130,7 @@ namespace GarriTor.Encoder
       global::Encoder.AACEncoder* t = encoder;
       if ((t != null)) {
         NativeMethods.Destroy(t);
-        NativeMethods.delete((void*)t);
+        NativeMethods.delete(t);
         encoder = null;
       }
     }
@@ -144,7 +144,7 @@ namespace GarriTor.Encoder
       global::Encoder.AACEncoder* t = encoder;
       if ((t != null)) {
         NativeMethods.Destroy(t);
-        NativeMethods.delete((void*)t);
+        NativeMethods.delete(t);
         encoder = null;
       }
     }
