@@ -1,9 +1,8 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
-// Entry points of the native encoder compiled into this assembly.
+// Entry points of the native encoder in libAACEncoder.so.
 static internal class NativeMethods
 {
   [DllImport("AACEncoder", CallingConvention = CallingConvention.Cdecl, EntryPoint = "New", SetLastError = true), SuppressUnmanagedCodeSecurity]
@@ -13,7 +12,7 @@ static internal class NativeMethods
   extern public static unsafe void delete(void* memory);
 
   /// <summary>
-  /// Implemented inside this mixed-mode assembly; the returned packet is released with
+  /// Implemented by the native encoder; the returned packet is released with
   /// DestroyPacket.
   /// </summary>
   [DllImport("AACEncoder"), SuppressUnmanagedCodeSecurity]
